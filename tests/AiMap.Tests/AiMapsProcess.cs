@@ -35,7 +35,10 @@ namespace AiMap.Tests
                 info.ArgumentList.Add(arg);
             }
 
-            return Process.Start(info);
+            // A closed input answers Program's "Hit enter to exit." at once.
+            Process process = Process.Start(info);
+            process.StandardInput.Close();
+            return process;
         }
 
         public static string Run(string folder, params string[] args)
