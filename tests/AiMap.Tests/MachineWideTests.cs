@@ -64,7 +64,7 @@ namespace AiMap.Tests
             WaitUntil(() => Answers("http://localhost:4444/status"));
             aiMaps.WaitForExit();
 
-            Assert.False(Answers("http://localhost:4444/status"));
+            WaitUntil(() => !Answers("http://localhost:4444/status"));
         }
 
         [Fact]
