@@ -55,8 +55,9 @@ namespace AiMap.Console
                 return;
             }
 
-            // Exceptions are only printed, never rethrown. The process still reaches
-            // Environment.Exit(0), so a failed run exits with code 0.
+            // Exceptions are only printed, never rethrown; a failed run exits with code 1 so
+            // that callers see the failure.
+            int exitCode = 0;
             try
             {
                 IncludePreLoadedModules();
@@ -66,6 +67,7 @@ namespace AiMap.Console
             {
                 string innerExceptionString = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 System.Console.WriteLine(ex.Message + Environment.NewLine + innerExceptionString);
+                exitCode = 1;
             }
             finally
             {
@@ -78,7 +80,7 @@ namespace AiMap.Console
 
             // Exits explicitly so that foreground threads left by drivers or the server cannot
             // keep the process alive.
-            Environment.Exit(0);
+            Environment.Exit(exitCode);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -364,11 +366,11 @@ namespace AiMap.Console
                 string[] t = item.Split('=');
 
                 // The match is on the upper-cased key and uses Contains, so any key containing
-                // KILL_ARG counts. The pair added is args[0] and args[1], not the split parts, and
-                // with a single argument args[1] throws IndexOutOfRangeException.
+                // KILL_ARG counts. The kill argument's own key is added as given, wherever it
+                // stands; its value is unused.
                 if (t[0].ToUpper().Contains(Vars.KILL_ARG))
                 {
-                    argsKvp.Add(args[0], args[1]);
+                    argsKvp.Add(t[0], "");
                     break;
                 }
 
@@ -380,9 +382,9 @@ namespace AiMap.Console
                 else
                 {
                     // The value is everything after the first '=', so values may contain '='. An
-                    // argument without '=' makes Substring throw. A repeated key throws
-                    // ArgumentException from Add.
-                    argsKvp.Add(item.Split('=')[0].ToLower(CultureInfo.CurrentCulture), item.Substring(item.Split('=')[0].Length + 1));
+                    // argument without '=' is a presence-only flag with an empty value. A repeated
+                    // key throws ArgumentException from Add.
+                    argsKvp.Add(item.Split('=')[0].ToLower(CultureInfo.CurrentCulture), item.Substring(Math.Min(item.Length, item.Split('=')[0].Length + 1)));
                 }
             }
 

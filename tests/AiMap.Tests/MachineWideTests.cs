@@ -111,6 +111,7 @@ namespace AiMap.Tests
 
             Assert.Contains("Killed 1 AiMaps instance(s).", Run(Folder(), "kill", "all"));
             Assert.True(server.WaitForExit(10000));
+            Assert.Contains("Killed 0 AiMaps instance(s).", Run(Folder(), "logs=out", "kill"));
         }
     }
 }

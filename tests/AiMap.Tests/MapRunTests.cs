@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 using static AiMap.Tests.AiMapsProcess;
@@ -15,6 +16,7 @@ namespace AiMap.Tests
         [InlineData]
         [InlineData("test")]
         [InlineData("version=")]
+        [InlineData("version")]
         public void UsageIsPrintedWithoutRunning(params string[] args)
         {
             string output = Run(Folder(), args);
@@ -28,8 +30,11 @@ namespace AiMap.Tests
         [Fact]
         public void MissingMapIsReported()
         {
+            using Process aiMaps = Start(Folder(), "logs=out");
             Assert.Contains("Require argument for mapping file, csv, choice #, mapping data set and extra.",
-                Run(Folder(), "logs=out"));
+                aiMaps.StandardOutput.ReadToEnd());
+            aiMaps.WaitForExit();
+            Assert.Equal(1, aiMaps.ExitCode);
         }
 
         [Fact]
