@@ -6,7 +6,6 @@ namespace AiMap.Common
     /// </summary>
     public static class Vars
     {
-        // SetMapVariables drops exactly this many characters.
         public const string VARS_PREFIX = "VARS_";
         public const string KILL_ARG = "KILL";
         public const string KILL_ARG_SHORT = "kill";

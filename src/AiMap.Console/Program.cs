@@ -144,16 +144,14 @@ namespace AiMap.Console
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SetMapVariables(Dictionary<string, string> l)
+        private static void SetMapVariables(Dictionary<string, string> argsKvp)
         {
-            foreach (var item in l)
+            foreach (var item in argsKvp)
             {
                 if (item.Key.ToUpper().StartsWith(Vars.VARS_PREFIX))
                 {
-                    // Drops the first 5 characters of the key. This assumes VARS_PREFIX is 5
-                    // characters long; the prefix is matched case-insensitively but the remainder
-                    // keeps its case.
-                    mapVariables.Add(new KeyValuePair<string, string>(item.Key.Substring(5), item.Value));
+                    // The prefix is matched case-insensitively, but the remainder keeps its case.
+                    mapVariables.Add(new KeyValuePair<string, string>(item.Key.Substring(Vars.VARS_PREFIX.Length), item.Value));
                 }
             }
         }
