@@ -193,15 +193,13 @@ namespace AiMap.Console
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool ShowVersion(Dictionary<string, string> argsKvp)
         {
-            bool showVersion = false;
-
             // With no arguments, or with a test or version argument, the usage text is printed and
             // the run stops. Any other argument set skips it.
             if (argsKvp.Count != 0 &&
                 !argsKvp.ContainsKey(Vars.TEST_ARG) && !argsKvp.ContainsKey(Vars.TEST_ARG_LOWER) &&
                 !argsKvp.ContainsKey(Vars.VERSION_ARG))
             {
-                return showVersion;
+                return false;
             }
 
             System.Console.Write("Configuration Assembly... ");
