@@ -359,28 +359,28 @@ namespace AiMap.Console
             foreach (var item in args)
             {
                 // Split on equal sign
-                string[] t = item.Split('=');
+                string[] keyAndValue = item.Split('=');
 
                 // The match is on the upper-cased key and uses Contains, so any key containing
                 // KILL_ARG counts. The kill argument's own key is added as given, wherever it
                 // stands; its value is unused.
-                if (t[0].ToUpper().Contains(Vars.KILL_ARG))
+                if (keyAndValue[0].ToUpper().Contains(Vars.KILL_ARG))
                 {
-                    argsKvp.Add(t[0], "");
+                    argsKvp.Add(keyAndValue[0], "");
                     break;
                 }
 
                 // The test flag takes no value, so it is stored with an empty string.
-                if (item.Split('=')[0] == Vars.TEST_ARG || item.Split('=')[0] == Vars.TEST_ARG_LOWER)
+                if (keyAndValue[0] == Vars.TEST_ARG || keyAndValue[0] == Vars.TEST_ARG_LOWER)
                 {
-                    argsKvp.Add(item.Split('=')[0].ToLower(CultureInfo.CurrentCulture), "");
+                    argsKvp.Add(keyAndValue[0].ToLower(CultureInfo.CurrentCulture), "");
                 }
                 else
                 {
                     // The value is everything after the first '=', so values may contain '='. An
                     // argument without '=' is a presence-only flag with an empty value. A repeated
                     // key throws ArgumentException from Add.
-                    argsKvp.Add(item.Split('=')[0].ToLower(CultureInfo.CurrentCulture), item.Substring(Math.Min(item.Length, item.Split('=')[0].Length + 1)));
+                    argsKvp.Add(keyAndValue[0].ToLower(CultureInfo.CurrentCulture), item.Substring(Math.Min(item.Length, keyAndValue[0].Length + 1)));
                 }
             }
 
