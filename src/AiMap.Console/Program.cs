@@ -112,7 +112,7 @@ namespace AiMap.Console
             string libFile = Path.Combine(baseFolder, "aimapslibs.txt");
             string assemblyWithPackageFile = string.Empty;
             string packageRootNamespace = string.Empty;
-            string[] line = null;
+            string[] lineParts = null;
             if (File.Exists(libFile))
             {
                 string[] assemblyFiles = File.ReadAllLines(libFile);
@@ -122,10 +122,10 @@ namespace AiMap.Console
                     // A line with a space means "assembly path, then root namespace". Everything
                     // after the first space, trimmed, is the namespace, so the path itself cannot
                     // contain a space.
-                    line = assemblyFile.Split(' ');
-                    if (line.Length > 1)
+                    lineParts = assemblyFile.Split(' ');
+                    if (lineParts.Length > 1)
                     {
-                        assemblyWithPackageFile = line[0];
+                        assemblyWithPackageFile = lineParts[0];
                         packageRootNamespace = assemblyFile.Substring(assemblyFile.IndexOf(' ')).Trim();
                         // The assembly is loaded before its namespace is registered, so a load
                         // failure leaves no namespace registered. The exception then ends the
